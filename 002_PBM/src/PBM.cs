@@ -9,32 +9,8 @@ using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 
 namespace PBM {
-	class PBM {
-		// some constant strings
-		// registry constants
-		private const string HKCR = @"HKEY_CLASSES_ROOT";
-		private const string HKLM = @"HKEY_LOCAL_MACHINE";
-		private const string HKCU = @"HKEY_CURRENT_USER";
-		private const string p_progid = @"Polarbar.Mailer";  
-		private const string p_description = @"Polarbar is an email application using Java";
-		private const string p_canonical = @"Polarbar Mailer";
-		private const string p_URL_name = @"Polarbar Mailer URL";
-		private const string p_mailclient_key = @"SOFTWARE\Clients\Mail\" + p_canonical;
-		private const string p_capabilitypath_key = p_mailclient_key + @"\Capabilities";
-		private const string s_description = @"Polarbar Mailer";
-
-		// Hardcode
-		private const bool desktopIcon = false;
-		private const string iconHelp = @"Start Menu icon";
-
-		// Hardcode
-		private const string checkFXJar = "javafx.base.jar";
-
-		private const string boxHead = p_canonical + " launcher";
-		private const string errHead = p_canonical + " launcher error";
-		private const bool diagMsgs = false;
-
-		// state shared by Main and the registry and icon helpers
+	partial class PBM {
+		// state shared by MainWithStaticState and the registry and icon helpers
 		private static bool nonGUI;
 		private static bool needFX;
 		private static bool FX_in_Java;
@@ -48,7 +24,7 @@ namespace PBM {
 		private static string p_exe;
 		private static string p_workdir;
 
-		private static int Main(string[] arguments) {
+		private static int MainWithStaticState(string[] arguments) {
 			p_exe = Process.GetCurrentProcess().MainModule.FileName;
 			p_workdir = Path.GetDirectoryName(p_exe);
 			string q_exe = "\"" + p_exe + "\"";

@@ -13,7 +13,7 @@ namespace PBM {
   /// The launcher finds Java, JavaFX and the jar and starts the mail client. It also registers the
   /// mail handler, manages shortcuts and uninstalls, restarting itself elevated for those actions.
   /// </summary>
-  class PBM {
+  partial class PBM {
     // constants that the .Net methods handle unintuitively
     private const string HKCR = "HKEY_CLASSES_ROOT";
     private const string HKLM = "HKEY_LOCAL_MACHINE";
@@ -920,8 +920,8 @@ namespace PBM {
     internal static bool isElevated () {
       // https://msdn.microsoft.com/en-us/library/system.security.principal.windowsprincipal.aspx
       System.Security.Principal.WindowsIdentity currentUser = System.Security.Principal.WindowsIdentity.GetCurrent ();
-      bool isRunasAdmin = currentUser.Owner.IsWellKnown (
-          System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid);
+      bool isRunasAdmin = new System.Security.Principal.WindowsPrincipal (currentUser).IsInRole (
+          System.Security.Principal.WindowsBuiltInRole.Administrator);
       return isRunasAdmin;
     }
 
