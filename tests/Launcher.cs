@@ -25,7 +25,10 @@ namespace PBM.Tests
 				info.ArgumentList.Add(arg);
 			if (env != null)
 				foreach (var pair in env)
-					info.Environment[pair.Key] = pair.Value;
+					if (pair.Value == null)
+						info.Environment.Remove(pair.Key);
+					else
+						info.Environment[pair.Key] = pair.Value;
 			using (Process process = Process.Start(info))
 			{
 				var error = process.StandardError.ReadToEndAsync();
@@ -37,5 +40,42 @@ namespace PBM.Tests
 
 		public static (int code, string output) RunAsRoot(params string[] args) =>
 			Run(Path.Combine(Checkout, "stubs", "pbm"), null, args);
+
+		/// <summary>
+		/// A copy of build/ and stubs/ in a folder that an ordinary user can read, since that user
+		/// may not be able to read the checkout.
+		/// </summary>
+		public static readonly Lazy<string> Copy = new Lazy<string>(() =>
+		{
+			string dir = Directory.CreateTempSubdirectory("pbm-tests-").FullName;
+			Run("cp", null, "-r", Path.Combine(Checkout, "build"), Path.Combine(Checkout, "stubs"), dir);
+			Directory.CreateDirectory(Path.Combine(dir, "home"));
+			Run("chmod", null, "-R", "a+rX", dir);
+			Run("chmod", null, "a+w", Path.Combine(dir, "home"));
+			return dir;
+		});
+
+		/// <summary>Starts the copy's start command as user and group 65534, as an ordinary user does.</summary>
+		public static (int code, string output) RunAsUser(IDictionary<string, string> env, params string[] args)
+		{
+			var all = new Dictionary<string, string> { ["HOME"] = Path.Combine(Copy.Value, "home"), ["JAVA_HOME"] = null, ["JAVAFX_HOME"] = null };
+			if (env != null)
+				foreach (var pair in env)
+					all[pair.Key] = pair.Value;
+			var command = new List<string> { "--reuid=65534", "--regid=65534", "--clear-groups", Path.Combine(Copy.Value, "stubs", "pbm") };
+			command.AddRange(args);
+			return Run("setpriv", all, command.ToArray());
+		}
+
+		/// <summary>Makes a Java home in the copy whose bin/java.exe is the given shell script.</summary>
+		public static string JavaHome(string name, string script)
+		{
+			string bin = Path.Combine(Copy.Value, name, "bin");
+			Directory.CreateDirectory(bin);
+			File.WriteAllText(Path.Combine(bin, "java.exe"), "#!/bin/sh\n" + script + "\n");
+			Run("chmod", null, "-R", "a+rX", Path.Combine(Copy.Value, name));
+			Run("chmod", null, "a+x", Path.Combine(bin, "java.exe"));
+			return Path.Combine(Copy.Value, name);
+		}
 	}
 }

@@ -490,8 +490,11 @@ namespace PBM {
             if (v.nonGUI) System.Console.WriteLine ("Sanitizing mailto:" + pbmargs);
             // pbmargs is intentionally prefixed by a space
             int mailto_start = pbmargs.IndexOf ("mailto:");
-            string prefix_args = pbmargs.Substring (0, mailto_start);
+            // quoteArgument put a mailto holding ? or & in quotes: that pair of quotes is dropped
+            bool quoted = '"' == pbmargs [mailto_start - 1];
+            string prefix_args = pbmargs.Substring (0, quoted ? mailto_start - 1 : mailto_start);
             string rest_of_args = pbmargs.Substring (mailto_start);
+            if (quoted) rest_of_args = rest_of_args.Remove (rest_of_args.IndexOf ('"'), 1);
             string[] rest_parts = rest_of_args.Split (new char [] { ' ', '&', '?' });
             string sanitized_mailto = "";
             string sanitized_topic = "";
@@ -521,9 +524,9 @@ namespace PBM {
 
         ProcessStartInfo startInfo;
         startInfo = new ProcessStartInfo ();
-        // The path is quoted because the Java home may contain spaces, for example under Program
-        // Files.
-        startInfo.FileName = "\"" + java + "\"";
+        // The path is not quoted: .NET quotes a FileName itself when the Java home contains spaces,
+        // for example under Program Files.
+        startInfo.FileName = java;
         // The jar is passed below by bare name, so the working directory must be the directory
         // where the jar was found.
         startInfo.WorkingDirectory = Path.GetDirectoryName (Path.GetFullPath (jar)); // start Java app at jar's dir 
@@ -542,7 +545,7 @@ namespace PBM {
         startInfo.UseShellExecute = false;
         if (updates) {
           if (v.nonGUI) System.Console.WriteLine ("Enabling updates");
-          startInfo.EnvironmentVariables.Add ("PBM_UPDATE_ENABLE", "OK");
+          startInfo.EnvironmentVariables ["PBM_UPDATE_ENABLE"] = "OK";
         }
 
         int exCode = 0;
