@@ -7,7 +7,7 @@ namespace PBM.Tests
 		[Fact]
 		public void HelpPrintsTheOptionsAndExitsZero()
 		{
-			var (code, output) = Launcher.RunAsRoot("--help");
+			var (code, output) = Launcher.RunAsRoot(null, "--help");
 
 			Assert.Equal(0, code);
 			Assert.Contains("Polarbar Mailer launcher. With no options, runs Polarbar Mailer.", output);

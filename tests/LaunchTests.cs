@@ -21,7 +21,7 @@ namespace PBM.Tests
 		[Fact]
 		public void LaunchAsRootIsRefused()
 		{
-			var (code, output) = Launcher.RunAsRoot("-d");
+			var (code, output) = Launcher.RunAsRoot(null, "-d");
 
 			Assert.Equal(8, code);
 			Assert.Contains("This program is running elevated. For this action, it should not.", output);

@@ -38,8 +38,18 @@ namespace PBM.Tests
 			}
 		}
 
-		public static (int code, string output) RunAsRoot(params string[] args) =>
-			Run(Path.Combine(Checkout, "stubs", "pbm"), null, args);
+		/// <summary>The given environment over one where the start command picks the stand-in Java and JavaFX.</summary>
+		static Dictionary<string, string> Environment(IDictionary<string, string> env, string home)
+		{
+			var all = new Dictionary<string, string> { ["HOME"] = home, ["JAVA_HOME"] = null, ["JAVAFX_HOME"] = null };
+			if (env != null)
+				foreach (var pair in env)
+					all[pair.Key] = pair.Value;
+			return all;
+		}
+
+		public static (int code, string output) RunAsRoot(IDictionary<string, string> env, params string[] args) =>
+			Run(Path.Combine(Checkout, "stubs", "pbm"), Environment(env, System.Environment.GetEnvironmentVariable("HOME")), args);
 
 		/// <summary>
 		/// A copy of build/ and stubs/ in a folder that an ordinary user can read, since that user
@@ -58,10 +68,7 @@ namespace PBM.Tests
 		/// <summary>Starts the copy's start command as user and group 65534, as an ordinary user does.</summary>
 		public static (int code, string output) RunAsUser(IDictionary<string, string> env, params string[] args)
 		{
-			var all = new Dictionary<string, string> { ["HOME"] = Path.Combine(Copy.Value, "home"), ["JAVA_HOME"] = null, ["JAVAFX_HOME"] = null };
-			if (env != null)
-				foreach (var pair in env)
-					all[pair.Key] = pair.Value;
+			var all = Environment(env, Path.Combine(Copy.Value, "home"));
 			var command = new List<string> { "--reuid=65534", "--regid=65534", "--clear-groups", Path.Combine(Copy.Value, "stubs", "pbm") };
 			command.AddRange(args);
 			return Run("setpriv", all, command.ToArray());

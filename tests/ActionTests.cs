@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace PBM.Tests
+{
+	/// <summary>The install actions, run as root as the elevated copy does, each on a registry and home of its own.</summary>
+	public class ActionTests
+	{
+		readonly string registry, home;
+		readonly Dictionary<string, string> env;
+
+		public ActionTests()
+		{
+			string dir = Directory.CreateTempSubdirectory("pbm-actions-").FullName;
+			registry = Path.Combine(dir, "registry");
+			home = Path.Combine(dir, "home");
+			env = new Dictionary<string, string> { ["MONO_REGISTRY_PATH"] = registry, ["HOME"] = home };
+		}
+
+		/// <summary>A value as Mono's registry keeps it: a folder for each key, lower case, with a values.xml.</summary>
+		static string Value(string keyFolder, string name)
+		{
+			string file = Path.Combine(keyFolder, "values.xml");
+			if (!File.Exists(file))
+				return null;
+			return XDocument.Load(file).Root.Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault();
+		}
+
+		string Reinstall()
+		{
+			string fx = Path.Combine(Launcher.Checkout, "build", "javafx", "lib");
+			var (code, output) = Launcher.RunAsRoot(env, "--reinstall", "-FX", fx);
+			Assert.True(code == 0, output);
+			return fx;
+		}
+
+		[Fact]
+		public void ReinstallRegistersTheMailClientWithTheJavaFXOption()
+		{
+			string fx = Reinstall();
+
+			string client = Path.Combine(registry, "LocalMachine", "software", "clients", "mail", "polarbar mailer");
+			string progId = Path.Combine(registry, "ClassesRoot", "polarbar.mailer");
+			Assert.Equal("Polarbar Mailer URL", Value(progId, ""));
+			foreach (string command in new[] { Path.Combine(progId, "shell", "open", "command"), Path.Combine(client, "shell", "open", "command"), Path.Combine(client, "protocols", "mailto", "shell", "open", "command") })
+				Assert.EndsWith(" -FX \"" + fx + "\" -mailto \"%1\"", Value(command, ""));
+			Assert.EndsWith(" --reinstall -FX \"" + fx + "\"", Value(Path.Combine(client, "installinfo"), "ReinstallCommand"));
+			Assert.EndsWith(" --showicons -FX \"" + fx + "\"", Value(Path.Combine(client, "installinfo"), "ShowIconsCommand"));
+			Assert.Equal("Polarbar.Mailer", Value(Path.Combine(client, "capabilities", "urlassociations"), "mailto"));
+			Assert.Equal(@"SOFTWARE\Clients\Mail\Polarbar Mailer\Capabilities", Value(Path.Combine(registry, "LocalMachine", "software", "registeredapplications"), "Polarbar Mailer"));
+		}
+
+		[Fact]
+		public void UninstallRemovesTheCurrentAndOlderRegistrations()
+		{
+			Reinstall();
+			string olderClient = Path.Combine(registry, "LocalMachine", "software", "clients", "mail", "polarbar");
+			string olderProgId = Path.Combine(registry, "ClassesRoot", "polarbar.mailto");
+			Directory.CreateDirectory(olderClient);
+			Directory.CreateDirectory(olderProgId);
+
+			var (code, output) = Launcher.RunAsRoot(env, "--uninstall");
+
+			Assert.True(code == 0, output);
+			Assert.False(Directory.Exists(Path.Combine(registry, "LocalMachine", "software", "clients", "mail", "polarbar mailer")));
+			Assert.False(Directory.Exists(Path.Combine(registry, "ClassesRoot", "polarbar.mailer")));
+			Assert.Null(Value(Path.Combine(registry, "LocalMachine", "software", "registeredapplications"), "Polarbar Mailer"));
+			Assert.False(Directory.Exists(olderClient));
+			Assert.False(Directory.Exists(olderProgId));
+		}
+
+		[Fact]
+		public void HideIconsRemovesTheDesktopShortcut()
+		{
+			string shortcut = Path.Combine(home, "Desktop", "Polarbar Mailer.lnk");
+			Directory.CreateDirectory(Path.GetDirectoryName(shortcut));
+			File.WriteAllText(shortcut, "");
+
+			var (code, output) = Launcher.RunAsRoot(env, "--HideIcons");
+
+			Assert.True(code == 0, output);
+			Assert.False(File.Exists(shortcut));
+		}
+	}
+}
