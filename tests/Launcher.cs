@@ -80,8 +80,7 @@ namespace PBM.Tests
 			string bin = Path.Combine(Copy.Value, name, "bin");
 			Directory.CreateDirectory(bin);
 			File.WriteAllText(Path.Combine(bin, "java.exe"), "#!/bin/sh\n" + script + "\n");
-			Run("chmod", null, "-R", "a+rX", Path.Combine(Copy.Value, name));
-			Run("chmod", null, "a+x", Path.Combine(bin, "java.exe"));
+			Run("chmod", null, "-R", "a+rx", Path.Combine(Copy.Value, name));
 			return Path.Combine(Copy.Value, name);
 		}
 	}
