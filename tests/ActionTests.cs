@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -51,6 +53,35 @@ namespace PBM.Tests
 			Assert.EndsWith(" --showicons -FX \"" + fx + "\"", Value(Path.Combine(client, "installinfo"), "ShowIconsCommand"));
 			Assert.Equal("Polarbar.Mailer", Value(Path.Combine(client, "capabilities", "urlassociations"), "mailto"));
 			Assert.Equal(@"SOFTWARE\Clients\Mail\Polarbar Mailer\Capabilities", Value(Path.Combine(registry, "LocalMachine", "software", "registeredapplications"), "Polarbar Mailer"));
+		}
+
+		[Fact]
+		public void InstallAsksAndYesOpensDefaultPrograms()
+		{
+			// -displayfd 1: Xvfb takes a display number that nothing uses and prints it once it listens.
+			using (Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true }))
+			{
+				try
+				{
+					string display = ":" + xvfb.StandardOutput.ReadLine();
+					var onDisplay = new Dictionary<string, string> { ["DISPLAY"] = display };
+					var install = Task.Run(() => Launcher.RunAsRoot(new Dictionary<string, string>(env) { ["DISPLAY"] = display }, "--install"));
+					// Return is the Yes button; pressed while the box is up, within a bounded wait.
+					for (int i = 0; i < 120 && !install.Wait(500); i++)
+						if (Launcher.Run("xdotool", onDisplay, "search", "--name", "Polarbar Mailer launcher").code == 0)
+							Launcher.Run("xdotool", onDisplay, "key", "Return");
+
+					Assert.True(install.IsCompleted, "--install did not end");
+					var (code, output) = install.Result;
+					Assert.True(code == 0, output);
+					Assert.True(Directory.Exists(Path.Combine(registry, "ClassesRoot", "polarbar.mailer")), output);
+					Assert.Contains("control.exe /name Microsoft.DefaultPrograms /page pageDefaultProgram", output);
+				}
+				finally
+				{
+					xvfb.Kill();
+				}
+			}
 		}
 
 		[Fact]
