@@ -73,6 +73,19 @@ namespace PBM.Tests
 		}
 
 		[Fact]
+		public void FullSearchForJavaFXGoesOnPastDirectoriesThatVanish()
+		{
+			// Nothing below this Java home: the search goes on from the drive's root, "/" here, through /proc.
+			string home = Launcher.JavaHome("nofxjava", "exec /usr/bin/java \"$@\"");
+
+			var (code, output) = Launcher.RunAsUser(new Dictionary<string, string> { ["JAVA_HOME"] = home }, "-FX", "?");
+
+			Assert.Equal(0, code);
+			Assert.Contains("Full search for JavaFX", output);
+			Assert.Contains("javafx.base loaded: true\n", output);
+		}
+
+		[Fact]
 		public void JarOptionStartsThatJar()
 		{
 			string build = Path.Combine(Launcher.Copy.Value, "build");

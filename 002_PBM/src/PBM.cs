@@ -349,8 +349,10 @@ namespace PBM {
 						if (-1 != pbmargs.IndexOf("mailto:")) {
 							if (nonGUI && diagMsgs) Console.WriteLine("Sanitizing mailto:" + pbmargs);
 							int mtidx = pbmargs.IndexOf("mailto:");
-							string first_part = pbmargs.Substring(0, mtidx);
+							bool quoted = '"' == pbmargs[mtidx - 1];	// quoted above for its ? or &: the quotes are dropped
+							string first_part = pbmargs.Substring(0, quoted ? mtidx - 1 : mtidx);
 							string postmailto = pbmargs.Substring(mtidx);
+							if (quoted) postmailto = postmailto.Remove(postmailto.IndexOf('"'), 1);
 							string[] items = postmailto.Split(new char[3] { ' ','&','?' });
 							string mmtopart = "";
 							string subject = "";
@@ -389,7 +391,7 @@ namespace PBM {
 					runINFO.UseShellExecute = false;
 					if (enableUpdates) {
 						if (nonGUI && diagMsgs) Console.WriteLine("Enabling updates");
-						runINFO.EnvironmentVariables.Add("PBM_UPDATE_ENABLE","OK");
+						runINFO.EnvironmentVariables["PBM_UPDATE_ENABLE"] = "OK";
 					}
 
 					int retcode = 0;
@@ -413,7 +415,7 @@ namespace PBM {
 							break;
 						}
 						if (nonGUI) {
-							if (Console.KeyAvailable) {
+							if (!Console.IsInputRedirected && Console.KeyAvailable) {
 								Console.ReadKey(true);
 								break;
 							}
@@ -451,7 +453,13 @@ namespace PBM {
 			string winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 			if (winDir.Equals(path,StringComparison.OrdinalIgnoreCase)) return found;
 
-			if (0 != (File.GetAttributes(path) & FileAttributes.ReparsePoint)) {
+			FileAttributes attrs;
+			try {
+				attrs = File.GetAttributes(path);
+			} catch (IOException) {
+				return found;	// vanished during the search, or path too long
+			}
+			if (0 != (attrs & FileAttributes.ReparsePoint)) {
 				return found;	// do not search any junctions or symbolic links
 			}
 			string[] dirs = SubDirectories(path);
@@ -471,7 +479,7 @@ namespace PBM {
 			string[] dirs = null;
 			try {
 				dirs = Directory.GetDirectories(onePath);
-			} catch (UnauthorizedAccessException) {}
+			} catch (UnauthorizedAccessException) {} catch (IOException) {}	// path too long, or vanished during the search
 			return dirs;
 		}
 	
@@ -521,8 +529,8 @@ namespace PBM {
 			Registry.SetValue(install_key + @"\" + p_capabilitypath_key, "ApplicationDescription", p_description);
 			Registry.SetValue(install_key + @"\" + p_capabilitypath_key, "ApplicationIcon",p_icon);
 			Registry.SetValue(install_key + @"\" + p_capabilitypath_key, "ApplicationName", p_canonical);
-			Registry.LocalMachine.CreateSubKey(p_capabilitypath_key + @"\FileAssociations");
-			Registry.LocalMachine.CreateSubKey(p_capabilitypath_key + @"\StartMenu");
+			Registry.LocalMachine.CreateSubKey(p_capabilitypath_key + @"\FileAssociations").Close();
+			Registry.LocalMachine.CreateSubKey(p_capabilitypath_key + @"\StartMenu").Close();
 			Registry.SetValue(install_key + @"\" + p_capabilitypath_key + @"\URLAssociations",
 							  "mailto", p_progid);
 			Registry.SetValue(install_key + @"\SOFTWARE\RegisteredApplications", p_canonical,
@@ -537,20 +545,20 @@ namespace PBM {
 			if (prog == p_progid) {
 				/* don't trash our own case */
 			} else {
-				Registry.CurrentUser.DeleteValue(@"SOFTWARE\RegisteredApplications\" + prog, false);
-				Registry.LocalMachine.DeleteValue(@"SOFTWARE\RegisteredApplications\" + prog, false);
+				deleteValue(Registry.CurrentUser, @"SOFTWARE\RegisteredApplications", prog);
+				deleteValue(Registry.LocalMachine, @"SOFTWARE\RegisteredApplications", prog);
 
 				Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Clients\Mail\" + prog, false);
 				Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Clients\Mail\" + prog, false);
 
 				Registry.ClassesRoot.DeleteSubKeyTree(prog, false);
 	            
-				Registry.CurrentUser.DeleteValue(
-					@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts\" + prog, false);
-				Registry.CurrentUser.DeleteValue(
-					@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto\" + prog, false);
-				Registry.CurrentUser.DeleteValue(
-					@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\" + prog, false);
+				deleteValue(Registry.CurrentUser,
+					@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", prog);
+				deleteValue(Registry.CurrentUser,
+					@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", prog);
+				deleteValue(Registry.CurrentUser,
+					@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", prog);
 			}
 
 			prog = @"Polarbar.mailto";	// edge case
@@ -558,20 +566,20 @@ namespace PBM {
 			if (prog == p_progid) {
 				/* don't trash our own case */
 			} else {
-				Registry.CurrentUser.DeleteValue(@"SOFTWARE\RegisteredApplications\" + prog, false);
-				Registry.LocalMachine.DeleteValue(@"SOFTWARE\RegisteredApplications\" + prog, false);
+				deleteValue(Registry.CurrentUser, @"SOFTWARE\RegisteredApplications", prog);
+				deleteValue(Registry.LocalMachine, @"SOFTWARE\RegisteredApplications", prog);
 
 				Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Clients\Mail\" + prog, false);
 				Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Clients\Mail\" + prog, false);
 
 				Registry.ClassesRoot.DeleteSubKeyTree(prog, false);
 	            
-				Registry.CurrentUser.DeleteValue(
-					@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts\" + prog, false);
-				Registry.CurrentUser.DeleteValue(
-					@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto\" + prog, false);
-				Registry.CurrentUser.DeleteValue(
-					@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\" + prog, false);
+				deleteValue(Registry.CurrentUser,
+					@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", prog);
+				deleteValue(Registry.CurrentUser,
+					@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", prog);
+				deleteValue(Registry.CurrentUser,
+					@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", prog);
 			}
 			// last built-in chance to delete the case
 			Microsoft.Win32.RegistryKey Rclientkey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\RegisteredApplications", true);
@@ -588,9 +596,9 @@ namespace PBM {
 			Registry.LocalMachine.DeleteSubKeyTree(p_mailclient_key, false);
 			Registry.ClassesRoot.DeleteSubKeyTree(p_progid, false);
 	            
-			Registry.CurrentUser.DeleteValue(@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts\" + p_progid, false);
-			Registry.CurrentUser.DeleteValue(@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto\" + p_progid, false);
-			Registry.CurrentUser.DeleteValue(@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\" + p_progid, false);
+			deleteValue(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", p_progid);
+			deleteValue(Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", p_progid);
+			deleteValue(Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", p_progid);
 		}
 
 		// Icon business

@@ -572,7 +572,7 @@ namespace PBM {
             break;
           } else {
             if (v.nonGUI) {
-              if (System.Console.KeyAvailable) {
+              if (!System.Console.IsInputRedirected && System.Console.KeyAvailable) {
                 System.Console.ReadKey (true);
                 break;
               }
@@ -655,7 +655,15 @@ namespace PBM {
       if (SysRoot.Equals (path, StringComparison.OrdinalIgnoreCase)) return liste;
 
       // ' Check whether our directory is an file-system->mounted junction
-      if (!((File.GetAttributes (path) & FileAttributes.ReparsePoint)
+      FileAttributes attributes;
+      try {
+        attributes = File.GetAttributes (path);
+      }
+      catch (IOException) {
+        // ' vanished during the search, or a path too long: nothing to search there
+        return liste;
+      }
+      if (!((attributes & FileAttributes.ReparsePoint)
               == FileAttributes.ReparsePoint)) {
         string[] folders = DirSearchB (path);
         if (folders != null) {
@@ -673,8 +681,8 @@ namespace PBM {
 
     // ' assure each directory action is UnauthorizedAccessException safe
     internal static string[] DirSearchB (string onePath) {
-      // Returns null when listing the directory is denied. The caller then treats that branch as
-      // empty and moves on.
+      // Returns null when listing the directory is denied or fails, for example when it vanished
+      // or its path is too long. The caller then treats that branch as empty and moves on.
       string[] folders = null;
 
       try {
@@ -682,6 +690,9 @@ namespace PBM {
       }
       catch (UnauthorizedAccessException) {
         // ' This may be Junctions with ACL problems
+      }
+      catch (IOException) {
+        // ' PathTooLongException, or DirectoryNotFoundException for a directory that vanished
       }
       return folders;
     }
@@ -750,8 +761,8 @@ namespace PBM {
       // The empty keys are created directly under LocalMachine, which is the same hive as
       // install_key.
       Microsoft.Win32.Registry.LocalMachine
-          .CreateSubKey (p_capabilitypath_key + "\\FileAssociations");
-      Microsoft.Win32.Registry.LocalMachine.CreateSubKey (p_capabilitypath_key + "\\StartMenu");
+          .CreateSubKey (p_capabilitypath_key + "\\FileAssociations").Close ();
+      Microsoft.Win32.Registry.LocalMachine.CreateSubKey (p_capabilitypath_key + "\\StartMenu").Close ();
 
       Registry.SetValue (install_key + "\\" + p_capabilitypath_key + "\\URLAssociations", "mailto", p_progid, RegistryValueKind.String);
       // RegisteredApplications points at the Capabilities key. This entry is what lists the client
@@ -766,27 +777,27 @@ namespace PBM {
       string p_orig = "Polarbar";
 
       // These blocks remove registrations made under older prog IDs, and run only for IDs that
-      // differ from the current one. The false arguments make missing keys or values a no-op.
+      // differ from the current one. Missing keys or values are a no-op.
       if (p_orig != p_progid) {
-        Registry.CurrentUser.DeleteValue (@"SOFTWARE\RegisteredApplications\" + p_orig, false);
-        Registry.LocalMachine.DeleteValue (@"SOFTWARE\RegisteredApplications\" + p_orig, false);
+        deleteValue (Registry.CurrentUser, @"SOFTWARE\RegisteredApplications", p_orig);
+        deleteValue (Registry.LocalMachine, @"SOFTWARE\RegisteredApplications", p_orig);
         Registry.CurrentUser.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
         Registry.LocalMachine.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
         Registry.ClassesRoot.DeleteSubKeyTree (@"" + p_orig, false);
-        Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts\" + p_orig, false);
-        Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto\" + p_orig, false);
-        Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\" + p_orig, false);
+        deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", p_orig);
+        deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", p_orig);
+        deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", p_orig);
       }
       p_orig = "Polarbar.mailto";
       if (p_orig != p_progid) {
-        Registry.CurrentUser.DeleteValue (@"SOFTWARE\RegisteredApplications\" + p_orig, false);
-        Registry.LocalMachine.DeleteValue (@"SOFTWARE\RegisteredApplications\" + p_orig, false);
+        deleteValue (Registry.CurrentUser, @"SOFTWARE\RegisteredApplications", p_orig);
+        deleteValue (Registry.LocalMachine, @"SOFTWARE\RegisteredApplications", p_orig);
         Registry.CurrentUser.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
         Registry.LocalMachine.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
         Registry.ClassesRoot.DeleteSubKeyTree (@"" + p_orig, false);
-        Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts\" + p_orig, false);
-        Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto\" + p_orig, false);
-        Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\" + p_orig, false);
+        deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", p_orig);
+        deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", p_orig);
+        deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", p_orig);
       }
 
       // ' remove obsolete capability key
@@ -811,9 +822,18 @@ namespace PBM {
 
       // Per-user association choices and prompt states for the current prog ID are removed, so
       // Windows stops using them after uninstall.
-      Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts\Polarbar.Mailer", false);
-      Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto\Polarbar.Mailer", false);
-      Registry.CurrentUser.DeleteValue (@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\Polarbar.Mailer", false);
+      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", "Polarbar.Mailer");
+      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", "Polarbar.Mailer");
+      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", "Polarbar.Mailer");
+    }
+
+    // ' delete one value of a key below root; a missing key or value is a no-op
+    internal static void deleteValue (RegistryKey root, string key, string name) {
+      RegistryKey k = root.OpenSubKey (key, true);
+      if (k != null) {
+        k.DeleteValue (name, false);
+        k.Close ();
+      }
     }
 
     // ' create the Start Menu icon

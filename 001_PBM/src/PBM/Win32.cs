@@ -77,7 +77,7 @@ namespace PBM
 			ExeType type = GetExeType(executable, 0);
 			// Only a PE image with a nonzero Windows version in the high word matches, so MZ-only
 			// and NE files return false.
-			return type == (ExeType.WinNT | ExeType.PE);
+			return ((int)type & 0xffff) == (int)ExeType.PE && ((int)type >> 16) != 0;
 		}
 		#endregion
 	}
