@@ -349,7 +349,7 @@ namespace PBM {
 						if (-1 != pbmargs.IndexOf("mailto:")) {
 							if (nonGUI && diagMsgs) Console.WriteLine("Sanitizing mailto:" + pbmargs);
 							int mtidx = pbmargs.IndexOf("mailto:");
-							bool quoted = '"' == pbmargs[mtidx - 1];	// quoted above for its ? or &: the quotes are dropped
+							bool quoted = '"' == pbmargs[mtidx - 1];	// quoted above for its space, ? or &: the quotes are dropped
 							string first_part = pbmargs.Substring(0, quoted ? mtidx - 1 : mtidx);
 							string postmailto = pbmargs.Substring(mtidx);
 							if (quoted) postmailto = postmailto.Remove(postmailto.IndexOf('"'), 1);
