@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -9,18 +10,20 @@ using Xunit;
 namespace PBM.Tests
 {
 	/// <summary>The install actions, run as root as the elevated copy does, each on a registry and home of its own.</summary>
-	public class ActionTests
+	public class ActionTests : IDisposable
 	{
-		readonly string registry, home;
+		readonly string dir, registry, home;
 		readonly Dictionary<string, string> env;
 
 		public ActionTests()
 		{
-			string dir = Directory.CreateTempSubdirectory("pbm-actions-").FullName;
+			dir = Directory.CreateTempSubdirectory("pbm-actions-").FullName;
 			registry = Path.Combine(dir, "registry");
 			home = Path.Combine(dir, "home");
 			env = new Dictionary<string, string> { ["MONO_REGISTRY_PATH"] = registry, ["HOME"] = home };
 		}
+
+		public void Dispose() => Directory.Delete(dir, true);
 
 		/// <summary>A value as Mono's registry keeps it: a folder for each key, lower case, with a values.xml.</summary>
 		static string Value(string keyFolder, string name)

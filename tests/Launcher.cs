@@ -58,6 +58,7 @@ namespace PBM.Tests
 		public static readonly Lazy<string> Copy = new Lazy<string>(() =>
 		{
 			string dir = Directory.CreateTempSubdirectory("pbm-tests-").FullName;
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(dir, true);
 			Run("cp", null, "-r", Path.Combine(Checkout, "build"), Path.Combine(Checkout, "stubs"), dir);
 			Directory.CreateDirectory(Path.Combine(dir, "home"));
 			Run("chmod", null, "-R", "a+rX", dir);
