@@ -88,7 +88,7 @@ namespace PBM {
       v.needFX = true;        // ' init option to FALSE for No-FX or * (JavaFX builtin)
       bool filter = false;        // ' EXE option to omit timestamp etc
       bool found = false;
-      bool no_panic = false;   // -FX ? : search for OpenJFX
+      bool searchFX = false;   // -FX ? : search for OpenJFX
 
       v.FX_in_Java = false;        // JavaFX was found below the Java home
 
@@ -114,8 +114,8 @@ namespace PBM {
         if (Win32.isWindowsExe (v.p_exe)) v.nonGUI = false;
       }
 
-    var disable_updates = Environment.GetEnvironmentVariable ("PBM_UPDATE_ENABLE", EnvironmentVariableTarget.Process);
-      if ((disable_updates != null) && ("NO" == disable_updates)) {
+    var update_enable = Environment.GetEnvironmentVariable ("PBM_UPDATE_ENABLE", EnvironmentVariableTarget.Process);
+      if ((update_enable != null) && ("NO" == update_enable)) {
         string devid = System.Environment.MachineName;
         updates = false;
         if (v.nonGUI) {
@@ -123,7 +123,6 @@ namespace PBM {
         }
       }
       bool setFX = false, setPBM = false;
-      string pbmarg;       // one string for each part of arghv
       if (0 != arguments.Length)        // EXE only invocation = just register as opposed to run app 
       {
         foreach (string arg in arguments) {
@@ -134,7 +133,7 @@ namespace PBM {
             if ("*" .Equals (v.fx))
               v.needFX = false;
             if ("?" .Equals (v.fx))
-              no_panic = true;
+              searchFX = true;
             continue;
           } else if (setPBM) {
             POLARBAR = arg;
@@ -200,11 +199,10 @@ namespace PBM {
           } else {
             // add this argument to string passed through to app
             // if the current argument contains a space add it quoted
-            pbmarg = " " + quoteArgument (arg);
-            pbmargs += pbmarg;
+            pbmargs += " " + quoteArgument (arg);
           }
         }
-        if (v.nonGUI) Console.WriteLine ("arguments: " + insideOut () + "\npbmargs  : " + pbmargs);
+        if (v.nonGUI) Console.WriteLine ("arguments: " + commandLineArgs () + "\npbmargs  : " + pbmargs);
       }
 
       if (!hideicons && !doUnInstall) {
@@ -318,7 +316,7 @@ namespace PBM {
         if (("*" == v.fx) && !v.needFX)
           noFXoption = " -FX * ";
         System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo (v.p_exe, "--poeireang " // fake out .NET
-                + noFXoption + insideOut ());
+                + noFXoption + commandLineArgs ());
         startInfo.Verb = "runas";
         int ex = 0;
         try {
@@ -355,7 +353,7 @@ namespace PBM {
         if (!hideicons && !doUnInstall) {
           // The search runs only with -FX ?, while JavaFX is still needed and no directory has
           // been chosen. The -FX ? path skipped the check above, so f_dir is still empty here.
-          if (("" == v.f_dir) && v.needFX && no_panic) {
+          if (("" == v.f_dir) && v.needFX && searchFX) {
 
             // ' search for OpenJFX anywhere in and below Java home
             // java = <java home>\bin
@@ -633,7 +631,7 @@ namespace PBM {
     }
 
     // ' craft argument for later restart
-    internal static string insideOut () {
+    internal static string commandLineArgs () {
       string joinedString;
       // ' can't figure out how to skip first argument
       joinedString = System.Environment.CommandLine;
@@ -647,12 +645,12 @@ namespace PBM {
     // ' Recursively collapsing, following folders, with logic to ignore ACL issues
     // ' ACL related problem: UnauthorizedAccessException -> skip to allow code to continue when hitting missing ACLs
     internal static List<string> DirSearch (string path, string lookFor) {
-      List<string> liste = new List<string> ();
+      List<string> found = new List<string> ();
 
       // avoid "C:\Windows\AppPatch\<odd device id names>\en-us"
       string SysRoot = Environment.GetFolderPath (Environment.SpecialFolder.Windows);
       // The Windows directory is skipped as a whole during the full-drive search.
-      if (SysRoot.Equals (path, StringComparison.OrdinalIgnoreCase)) return liste;
+      if (SysRoot.Equals (path, StringComparison.OrdinalIgnoreCase)) return found;
 
       // ' Check whether our directory is an file-system->mounted junction
       FileAttributes attributes;
@@ -661,26 +659,26 @@ namespace PBM {
       }
       catch (IOException) {
         // ' vanished during the search, or a path too long: nothing to search there
-        return liste;
+        return found;
       }
       if (!((attributes & FileAttributes.ReparsePoint)
               == FileAttributes.ReparsePoint)) {
-        string[] folders = DirSearchB (path);
+        string[] folders = ListDirectories (path);
         if (folders != null) {
           foreach (var onePath in folders) {
             if (File.Exists (onePath + Path.DirectorySeparatorChar + lookFor))
-              liste.Add (onePath);
+              found.Add (onePath);
             // The search recurses into every subdirectory, so one call can return several
             // candidate directories.
-            liste.AddRange (DirSearch (onePath, lookFor));
+            found.AddRange (DirSearch (onePath, lookFor));
           }
         }
       }
-      return liste;
+      return found;
     }
 
     // ' assure each directory action is UnauthorizedAccessException safe
-    internal static string[] DirSearchB (string onePath) {
+    internal static string[] ListDirectories (string onePath) {
       // Returns null when listing the directory is denied or fails, for example when it vanished
       // or its path is too long. The caller then treats that branch as empty and moves on.
       string[] folders = null;
@@ -783,7 +781,7 @@ namespace PBM {
         deleteValue (Registry.LocalMachine, @"SOFTWARE\RegisteredApplications", p_orig);
         Registry.CurrentUser.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
         Registry.LocalMachine.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
-        Registry.ClassesRoot.DeleteSubKeyTree (@"" + p_orig, false);
+        Registry.ClassesRoot.DeleteSubKeyTree (p_orig, false);
         deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", p_orig);
         deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", p_orig);
         deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", p_orig);
@@ -794,7 +792,7 @@ namespace PBM {
         deleteValue (Registry.LocalMachine, @"SOFTWARE\RegisteredApplications", p_orig);
         Registry.CurrentUser.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
         Registry.LocalMachine.DeleteSubKeyTree (@"SOFTWARE\Clients\Mail\" + p_orig, false);
-        Registry.ClassesRoot.DeleteSubKeyTree (@"" + p_orig, false);
+        Registry.ClassesRoot.DeleteSubKeyTree (p_orig, false);
         deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", p_orig);
         deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", p_orig);
         deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", p_orig);
@@ -818,13 +816,13 @@ namespace PBM {
       Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree (p_mailclient_key, false);
 
       // ' dump the FileType Description key
-      Registry.ClassesRoot.DeleteSubKeyTree (@"" + p_progid, false);
+      Registry.ClassesRoot.DeleteSubKeyTree (p_progid, false);
 
       // Per-user association choices and prompt states for the current prog ID are removed, so
       // Windows stops using them after uninstall.
-      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", "Polarbar.Mailer");
-      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", "Polarbar.Mailer");
-      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", "Polarbar.Mailer");
+      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\ApplicationAssociationToasts", p_progid);
+      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Roaming\OpenWith\UrlAssociations\mailto", p_progid);
+      deleteValue (Registry.CurrentUser, @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto", p_progid);
     }
 
     // ' delete one value of a key below root; a missing key or value is a no-op
@@ -876,18 +874,18 @@ namespace PBM {
       found = DesktopDir (out string desktopDir);
       if (found) {
         // Desktop shortcuts are never created, but one is removed if it is there.
-        string cmds = desktopDir + Path.DirectorySeparatorChar + p_canonical + ".lnk";
-        if (File.Exists (cmds)) File.Delete (cmds);
+        string lnk = desktopDir + Path.DirectorySeparatorChar + p_canonical + ".lnk";
+        if (File.Exists (lnk)) File.Delete (lnk);
       }
 
       found = ProgramsDir (out string menuDir);
       if (found) {
         string linkDir = menuDir + Path.DirectorySeparatorChar + "Programs";
-        string cmds = linkDir + Path.DirectorySeparatorChar + p_canonical + ".lnk";
-        if (File.Exists (cmds)) File.Delete (cmds);
+        string lnk = linkDir + Path.DirectorySeparatorChar + p_canonical + ".lnk";
+        if (File.Exists (lnk)) File.Delete (lnk);
         // Also removes a shortcut placed directly in the Start Menu and not in Programs.
-        cmds = menuDir + Path.DirectorySeparatorChar + p_canonical + ".lnk";
-        if (File.Exists (cmds)) File.Delete (cmds);
+        lnk = menuDir + Path.DirectorySeparatorChar + p_canonical + ".lnk";
+        if (File.Exists (lnk)) File.Delete (lnk);
       }
 
       object IconsVisible;
@@ -962,8 +960,8 @@ namespace PBM {
     }
 
     internal static bool isWindows10 () {
-      string archTest = (string) Microsoft.Win32.Registry.GetValue (HKLM + "\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName", null);
-      return archTest.StartsWith ("Windows 10");
+      string productName = (string) Microsoft.Win32.Registry.GetValue (HKLM + "\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName", null);
+      return productName.StartsWith ("Windows 10");
     }
   }
 }

@@ -5,7 +5,7 @@ using System.Text;
 namespace PBM
 {
 	/// <summary>
-	/// Thin wrappers over shell and user32 calls used by the program manager; each method returns
+	/// Thin wrappers over shell and user32 calls used by the launcher; each method returns
 	/// the raw Windows result instead of throwing.
 	/// </summary>
 	internal static class Win32
