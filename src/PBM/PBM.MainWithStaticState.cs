@@ -42,7 +42,7 @@ namespace PBM {
 			needFX = true;
 			bool expectFX, expectJar;
 			bool filter = false;
-			bool isAppx = false;
+			bool searchFX = false;
 			FX_in_Java = false;
 			bool waitKey = false;
 
@@ -61,8 +61,8 @@ namespace PBM {
 
 			}
 			// see if updates are disabled
-			String pen = Environment.GetEnvironmentVariable("PBM_UPDATE_ENABLE", EnvironmentVariableTarget.Process);
-			if (null != pen && @"NO" == pen) {
+			String update_enable = Environment.GetEnvironmentVariable("PBM_UPDATE_ENABLE", EnvironmentVariableTarget.Process);
+			if (null != update_enable && @"NO" == update_enable) {
 				String machineName = Environment.MachineName;
 				enableUpdates = false;
 				if (nonGUI && diagMsgs) Console.WriteLine(@"Disabled updates for " + machineName);
@@ -78,7 +78,7 @@ namespace PBM {
 						expectFX = false;
 						if (@"*".Equals(fx)) {
 							needFX = false;
-						} else if(@"?".Equals(fx)) isAppx = true;
+						} else if(@"?".Equals(fx)) searchFX = true;
 					} else if (expectJar) {
 						pbmname = arg;
 						expectJar = false;
@@ -130,7 +130,7 @@ namespace PBM {
 						else System.Windows.Forms.MessageBox.Show(String.Join("\n", opts), boxHead,
 																  System.Windows.Forms.MessageBoxButtons.OK,
 																  System.Windows.Forms.MessageBoxIcon.Information);
-						emitMessage(waitKey);
+						waitForKey(waitKey);
 						return 0;
 					} else {
 						// need to quote arguments with embedded spaces to reach Polarbar app
@@ -155,7 +155,7 @@ namespace PBM {
 					else System.Windows.Forms.MessageBox.Show("Unable to find java.exe using PATH or JAVA_HOME", errHead, 
 															  System.Windows.Forms.MessageBoxButtons.OK, 
 															  System.Windows.Forms.MessageBoxIcon.Hand);
-					emitMessage(waitKey);
+					waitForKey(waitKey);
 					return 4;
 				}
 				if (nonGUI && diagMsgs) Console.WriteLine("Found " + jpath);
@@ -180,7 +180,7 @@ namespace PBM {
 							else System.Windows.Forms.MessageBox.Show("Unable to find " + JarPath, errHead, 
 																	  System.Windows.Forms.MessageBoxButtons.OK, 
 																	  System.Windows.Forms.MessageBoxIcon.Hand);
-							emitMessage(waitKey);
+							waitForKey(waitKey);
 							return 4;
 						}
 					}
@@ -201,7 +201,7 @@ namespace PBM {
 						else System.Windows.Forms.MessageBox.Show("Unable to find JavaFX. Set/check JAVAFX_HOME or use -FX option", errHead, 
 																  System.Windows.Forms.MessageBoxButtons.OK, 
 																  System.Windows.Forms.MessageBoxIcon.Hand);
-						emitMessage(waitKey);
+						waitForKey(waitKey);
 						return 4;
 					}
 					if (nonGUI && diagMsgs) Console.WriteLine("Found " + FX_dir + Path.DirectorySeparatorChar + checkFXJar);
@@ -220,16 +220,16 @@ namespace PBM {
 				try {
 					Process elvPro = Process.Start(elvInfo);
 					
-					int fivereportwait = 1000;
-					if (nonGUI) fivereportwait = 60000;
-					if (elvPro.WaitForExit(fivereportwait)) // if done in less than x seconds
+					int timeInterval = 1000;
+					if (nonGUI) timeInterval = 60000;
+					if (elvPro.WaitForExit(timeInterval)) // if done in less than x seconds
 						ExitCode = elvPro.ExitCode;
 					if (0 != ExitCode) {
 						if (nonGUI) Console.WriteLine("An error occurred, exit code: " + ExitCode);
 						else System.Windows.Forms.MessageBox.Show("An error occurred, exit code: " + ExitCode, errHead, 
 																  System.Windows.Forms.MessageBoxButtons.OK,
 																  System.Windows.Forms.MessageBoxIcon.Hand);					
-						emitMessage(waitKey);
+						waitForKey(waitKey);
 					}
 				}
 				catch {
@@ -241,11 +241,11 @@ namespace PBM {
 				else System.Windows.Forms.MessageBox.Show("This program is running elevated. For this action, it should not.", errHead, 
 														  System.Windows.Forms.MessageBoxButtons.OK, 
 														  System.Windows.Forms.MessageBoxIcon.Exclamation);
-				emitMessage(waitKey);
+				waitForKey(waitKey);
 				return 8;
 			} else {
 				if (!hideicons && !uninstall) {
-					if (@"" == FX_dir && needFX && isAppx) {
+					if (@"" == FX_dir && needFX && searchFX) {
 						if (nonGUI) Console.WriteLine("Searching for JavaFX");
 						string[] hits = FindPath(jpath + Path.DirectorySeparatorChar + @"..",
 												 checkFXJar).ToArray();
@@ -263,9 +263,9 @@ namespace PBM {
 						foreach(string hit in hits) {
 							DateTime when = File.GetCreationTimeUtc(hit);
 							if (nonGUI && diagMsgs) Console.WriteLine(" found " + hit + " " + when);
-							long loaded = when.ToBinary();
-							if (loaded > newest) {
-								newest = loaded;
+							long stamp = when.ToBinary();
+							if (stamp > newest) {
+								newest = stamp;
 								winner = hit;
 							}
 						}
@@ -277,7 +277,7 @@ namespace PBM {
 							else System.Windows.Forms.MessageBox.Show("Unable to find JavaFX", errHead, 
 																	  System.Windows.Forms.MessageBoxButtons.OK, 
 																	  System.Windows.Forms.MessageBoxIcon.Hand);
-							emitMessage(waitKey);
+							waitForKey(waitKey);
 							return 4;
 						}
 						if (nonGUI && diagMsgs) Console.WriteLine("Found " + FX_dir + Path.DirectorySeparatorChar + checkFXJar);
@@ -291,18 +291,18 @@ namespace PBM {
 				if (hideicons || showicons || reinstall || uninstall) {
 					if (hideicons) {
 						if (nonGUI && diagMsgs) Console.WriteLine("Handling --hideicons");
-						remove_desktop(); // done for both install keys
+						hide_icons(); // done for both install keys
 					} else if (showicons) {
 						if (nonGUI && diagMsgs) Console.WriteLine("Handling --showicons");
 						show_icons(HKCU); // may reenable old start menu icon
 					} else if (uninstall) {
 						if (nonGUI && diagMsgs) Console.WriteLine("Handling --uninstall");
-						remove_desktop(); // done for both install keys
+						hide_icons(); // done for both install keys
 						unSetupRegistry(); // done for HKLM & HKCU
 						Win32.broadcastSettingChanged();
 					} else {
 						if (nonGUI && diagMsgs) Console.WriteLine("Handling --[re]install");
-						remove_desktop(); // done for both install keys
+						hide_icons(); // done for both install keys
 						unSetupRegistry(); // done for HKLM & HKCU
 						setupRegistry();
 						show_icons(HKCU); // may reenable old start menu icon
@@ -354,12 +354,12 @@ namespace PBM {
 							string postmailto = pbmargs.Substring(mtidx);
 							if (quoted) postmailto = postmailto.Remove(postmailto.IndexOf('"'), 1);
 							string[] items = postmailto.Split(new char[3] { ' ','&','?' });
-							string mmtopart = "";
+							string mailtopart = "";
 							string subject = "";
 							string remainder = "";
 							foreach(string token in items) {
 								if (token.IndexOf("mailto:") == 0) {
-									mmtopart = token;
+									mailtopart = token;
 								} else if (token.IndexOf("subject=") == 0) {
 									subject = token;
 								} else if (token.IndexOf("cc=") == 0) {
@@ -373,7 +373,7 @@ namespace PBM {
 								}
 							}
 							if (subject.Length > 0) subject = "?" + subject;
-							pbmargs = Regex.Replace(first_part + " " + mmtopart + subject  + " " + remainder, "\\s{2,}", " ").Trim();
+							pbmargs = Regex.Replace(first_part + " " + mailtopart + subject  + " " + remainder, "\\s{2,}", " ").Trim();
 							if (nonGUI && diagMsgs) Console.WriteLine("Sanitized mailto: " + pbmargs);
 						}
 					}
@@ -404,10 +404,10 @@ namespace PBM {
 						Console.WriteLine("Process directory: " + runINFO.WorkingDirectory);
 					}
 					p = Process.Start(runINFO);
-					int fivereportwait = 3;
+					int waiting = 3;
 					int sleeptime = 999;
-					if (nonGUI) fivereportwait = 60;
-					for (int hang = 1; hang <= fivereportwait; hang++) {
+					if (nonGUI) waiting = 60;
+					for (int i = 1; i <= waiting; i++) {
 						System.Threading.Thread.Sleep(sleeptime);	// 1 sec
 						if (p.HasExited) {
 							retcode = p.ExitCode;
@@ -434,7 +434,7 @@ namespace PBM {
 			}
 		}
 
-		static void emitMessage(bool needed) {
+		static void waitForKey(bool needed) {
 			if (needed == false) return;
 			Console.Write("Press any key to continue...");
 			Console.ReadKey(false);
@@ -444,8 +444,8 @@ namespace PBM {
 		// Recover entire command line, not drastically modified by parser's backslash handling
 		static String cmdline_args() {
 			string cmdl = Environment.CommandLine;
-			string unqit = Environment.GetCommandLineArgs()[0];
-			return cmdl.Remove(cmdl.IndexOf(unqit), unqit.Length).TrimStart(new char[2] { '\"', ' ' });
+			string prefix = Environment.GetCommandLineArgs()[0];
+			return cmdl.Remove(cmdl.IndexOf(prefix), prefix.Length).TrimStart(new char[2] { '\"', ' ' });
 		}
 
 		static List<String> FindPath(String path, String lookFor) {
@@ -605,7 +605,7 @@ namespace PBM {
 		static void show_icons(string install_key) {
 			if (nonGUI && diagMsgs) Console.WriteLine(" showIcons()");
 			String startMenu;
-			bool binderr;
+			bool found;
 			String suffix = "";
 
 			if (needFX) {
@@ -613,8 +613,8 @@ namespace PBM {
 				else suffix = "-FX \"" + FX_dir + "\"";
 			} else if(@"*".Equals(fx)) suffix = "-FX *";
 
-			binderr = MyStartMenuDirectory(out startMenu);
-			if (binderr) {
+			found = MyStartMenuDirectory(out startMenu);
+			if (found) {
 				CreateShortcut("Polarbar Mailer", startMenu + Path.DirectorySeparatorChar + @"Programs", p_exe, suffix, p_exe,
 							   p_description, p_workdir);
 			} else return;
@@ -622,17 +622,17 @@ namespace PBM {
 							  "IconsVisible", 1, RegistryValueKind.DWord);
 		}
 
-		static void remove_desktop() {
+		static void hide_icons() {
 			if (nonGUI && diagMsgs) Console.WriteLine(" hideIcons()");
 			String desktopDir;
-			bool binderr = MyDesktopDirectory(out desktopDir) ;
-			if (binderr) {
+			bool found = MyDesktopDirectory(out desktopDir) ;
+			if (found) {
 				string lnk = desktopDir + Path.DirectorySeparatorChar + @"Polarbar Mailer.lnk";
 				if (File.Exists(lnk)) File.Delete(lnk);
 			}
 			String startMenu;
-			bool binderr2 = MyStartMenuDirectory(out startMenu);
-			if (binderr2) {
+			found = MyStartMenuDirectory(out startMenu);
+			if (found) {
 				string lnk = startMenu + Path.DirectorySeparatorChar + @"Polarbar Mailer.lnk";
 				if (File.Exists(lnk)) File.Delete(lnk);
 				lnk = startMenu + Path.DirectorySeparatorChar + @"Programs" + Path.DirectorySeparatorChar +  @"Polarbar Mailer.lnk";
@@ -702,8 +702,8 @@ namespace PBM {
 			return result;
 		}
 		static bool isWin10() {
-			object pa = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", null);
-			return ((string)pa).StartsWith(@"Windows 10");
+			string productName = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", null);
+			return productName.StartsWith(@"Windows 10");
 		}
 	}
 }
